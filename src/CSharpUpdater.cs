@@ -83,7 +83,7 @@ namespace CSharpUpdater
                     requiresAnotherPass |= step.RequiresAnotherPass;
                     // A fatal state stops the remaining steps, but any replacements already
                     // collected for this file are still applied.
-                    if (csharpUpdaterContext.State.HasFlag(UpdaterState.Fatal))
+                    if (csharpUpdaterContext.State.HasFlag(APIUpdaterState.Fatal))
                         break;
                 }
 
@@ -94,7 +94,7 @@ namespace CSharpUpdater
                 // pass flag.
                 lock (updatedFiles)
                 {
-                    RequiresMorePasses = requiresAnotherPass;
+                    RequiresMorePasses |= requiresAnotherPass;
                     trees[current].Contents = csharpUpdaterContext.Collector.ApplyOn(new RoslynCSharpDocument(current.ToString()), null);
                     updatedFiles.Add(trees[current]);
                 }

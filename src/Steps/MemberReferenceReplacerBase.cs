@@ -84,7 +84,7 @@ namespace CSharpUpdater.Steps
 
             // Set before the rewrite so a configuration can ask for another update round even when
             // the entry is commented out instead.
-            RequiresAnotherPass = replacement.ForceUpdateRound;
+            RequiresAnotherPass |= replacement.ForceUpdateRound;
 
             // When the initializer already assigns the target name, renaming would yield a
             // duplicate member assignment, so the old entry is commented out and no rename or

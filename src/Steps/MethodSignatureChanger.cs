@@ -221,7 +221,7 @@ namespace CSharpUpdater.Steps
             // The name is made unique from the argument's line and column, so two hoisted
             // arguments cannot clash.
             var newName = UniqueNameProvider.Instance.MakeName(name, sourceRange.Start.Line, sourceRange.Start.Column);
-            var moveUpdate = UpdateCollector.Move(new SourceRange(sourceRange.Start, new SourcePosition(sourceRange.End.Line, sourceRange.End.Column + 1)), position, null, null);
+            var moveUpdate = UpdateCollector.Move(sourceRange, position, null, null);
             // Excluding the range end from the move keeps the inserts at the boundaries attached
             // to the moved text.
             moveUpdate.InclusiveRange = false;

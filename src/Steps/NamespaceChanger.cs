@@ -3,7 +3,6 @@ using APIUpdater.Framework.Configuration;
 using APIUpdater.Framework.Core;
 using APIUpdater.Framework.Core.Replacements;
 using APIUpdater.Framework.Log;
-using APIUpdater.Framework.Reference;
 using CSharpUpdater.Common;
 using CSharpUpdater.Extensions;
 using Microsoft.CodeAnalysis;

@@ -1,0 +1,7 @@
+using GameEngine;
+
+public class Knight
+{
+    Sword sword = new Sword();
+    GameEngine.Sword spare;
+}

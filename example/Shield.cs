@@ -1,0 +1,6 @@
+using GameEngine.Legacy;
+
+public class Shield
+{
+    Collider collider;
+}
