@@ -95,6 +95,14 @@ namespace GameEngine.Extras
     }
 }
 
+namespace GameEngine.Internal
+{
+    public static class APIUpdaterRuntimeHelper
+    {
+        public static Component AddComponent(GameObject go, string sourceInfo, string name) => null;
+    }
+}
+
 namespace GameEngine.Physics
 {
     public class Collider

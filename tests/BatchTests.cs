@@ -53,10 +53,11 @@ namespace CSharpUpdater.Tests
         {
             batch.Configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Batch.Method("GameEngine.Player", "GetHealth"), Target = Batch.Property("GameEngine.Player", "Health") });
             batch.Configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Batch.Method("GameEngine.Player", "SetHealth", "System.Int32"), Target = Batch.Property("GameEngine.Player", "Health") });
+            batch.Configuration.MemberReferencesToReplace.Add(new MemberReferenceReplacementConfig { Source = Batch.Method("GameEngine.Player", "Spawn"), Target = Batch.Method("GameEngine.World", "Spawn") });
 
-            var updated = batch.Run(false, "using GameEngine;\nclass Hud { void F(Player p) { p.SetHealth(p.GetHealth()); } }");
+            var updated = batch.Run(false, "using GameEngine;\nclass Hud { void F(Player p) { p.SetHealth(p.GetHealth()); Player.Spawn(); } }");
 
-            Assert.Equal("using GameEngine;\nclass Hud { void F(Player p) { p.Health = p.Health; } }", updated.Single().Contents);
+            Assert.Equal("using GameEngine;\nclass Hud { void F(Player p) { p.Health = p.Health; World.Spawn(); } }", updated.Single().Contents);
             Assert.Equal(2, batch.Updater.VisitedSourcesCount);
         }
 

@@ -44,7 +44,7 @@ namespace CSharpUpdater.Steps
             UpdateCollector.Replace(replacementRange, nameToReplaceWith);
             // When a method call became an assignment, another pass is requested so the new text
             // is processed again.
-            RequiresAnotherPass = config.ForceUpdateRound || parameterText != null;
+            RequiresAnotherPass |= config.ForceUpdateRound || parameterText != null;
         }
 
         static SourceRange ReplacementRangeFor(ISymbol resolved, SimpleNameSyntax nodeToReplace, MemberReferenceReplacementConfig replacement, out string parameterText)
