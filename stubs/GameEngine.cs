@@ -16,6 +16,9 @@ namespace GameEngine
         [Obsolete("Use GetComponent<Rigidbody>()" + Upgradable.Marker, true)]
         public Component rigidbody => null;
 
+        [Obsolete("Use GetComponent<T>()" + Upgradable.Marker, true)]
+        public Component GetComponent(string type) => null;
+
         public T GetComponent<T>() where T : Component => null;
     }
 
@@ -57,6 +60,11 @@ namespace GameEngine
         public void Move(int x, int y) { }
 
         public void Move(int x) { }
+
+        [Obsolete("Use World.PlayerDied" + Upgradable.Marker, true)]
+        public event Action Died { add { } remove { } }
+
+        public static Player operator ++(Player player) => player;
     }
 
     public class Enemy
@@ -67,6 +75,8 @@ namespace GameEngine
     public static class World
     {
         public static Player Spawn() => null;
+
+        public static event Action PlayerDied { add { } remove { } }
     }
 
     [Obsolete("Use Weapon" + Upgradable.Marker, true)]
@@ -105,7 +115,7 @@ namespace GameEngine.Internal
 
 namespace GameEngine.Physics
 {
-    public class Collider
+    public class Collider : Component
     {
     }
 }

@@ -25,10 +25,11 @@ namespace CSharpUpdater.Tests
         public void WritesAMemberMovedToAnotherTypeWithThatType()
         {
             Replace(Batch.Method("GameEngine.Player", "Spawn"), Batch.Method("GameEngine.World", "Spawn"));
+            Replace(Batch.Property("GameEngine.Player", "Died"), Batch.Property("GameEngine.World", "PlayerDied"));
 
-            var updated = batch.Update("using GameEngine;\nclass Hud { Player other = Player.Spawn(); }");
+            var updated = batch.Update("using GameEngine;\nclass Hud { Player other = Player.Spawn(); void Show(Player p) { p.Died += Show; } void Show() { } }");
 
-            Assert.Equal("using GameEngine;\nclass Hud { Player other = World.Spawn(); }", updated);
+            Assert.Equal("using GameEngine;\nclass Hud { Player other = World.Spawn(); void Show(Player p) { World.PlayerDied += Show; } void Show() { } }", updated);
         }
 
         [Fact]

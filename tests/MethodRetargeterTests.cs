@@ -26,12 +26,13 @@ namespace CSharpUpdater.Tests
         }
 
         [Fact]
-        public void LeavesAMethodGroupAndLogsWhy()
+        public void LeavesAMethodGroupOrNullConditionalCallAndLogsWhy()
         {
-            var updated = batch.Update("using GameEngine;\nclass Duel { void Fight(Player player) { System.Action<Enemy> hit = player.Attack; } }");
+            var updated = batch.Update("using GameEngine;\nclass Duel { void Fight(Player player, Enemy enemy) { System.Action<Enemy> hit = player.Attack; player?.Attack(enemy); } }");
 
             Assert.Null(updated);
             Assert.Contains("'player.Attack' cannot be retargeted", batch.Log);
+            Assert.Contains("'.Attack' cannot be retargeted", batch.Log);
         }
     }
 }

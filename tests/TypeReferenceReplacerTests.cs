@@ -1,3 +1,4 @@
+using System.Linq;
 using APIUpdater.Framework.Configuration;
 using Xunit;
 
@@ -26,6 +27,18 @@ namespace CSharpUpdater.Tests
             var updated = batch.Update("class Knight { GameEngine.Sword spare; }");
 
             Assert.Equal("class Knight { GameEngine.Weapon spare; }", updated);
+        }
+
+        [Fact]
+        public void RenamesAGenericTypeQualifiedInAnExpression()
+        {
+            var box = Batch.Type("Old.Box");
+            box.GenericArguments = new[] { "T" };
+            batch.Configuration.TypesToReplace.Add(new TypeReferenceUpdateConfig { Source = box, Target = Batch.Type("Old.Crate") });
+
+            var updated = batch.Run(true, "namespace Old { class Box<T> { public static void Make() { } } class Crate<T> { public static void Make() { } } }\nclass Knight { void F() { Old.Box<int>.Make(); } }");
+
+            Assert.EndsWith("class Knight { void F() { Old.Crate<int>.Make(); } }", updated.Single().Contents);
         }
     }
 }

@@ -57,20 +57,16 @@ public class AssignmentCompatibilityTypeSymbolComparer : IEqualityComparer<IType
                      assigneeType.SpecialType == assignedType.SpecialType &&
                      assigneeType.IsRefLikeType == assignedType.IsRefLikeType &&
                      assigneeType.IsUnmanagedType == assignedType.IsUnmanagedType &&
+                     // For constructed generics the comparison is repeated on their definitions, so
+                     // List<int> and List<string> both go back to List<T>; other types must be the
+                     // same type.
+                     (!ReferenceEquals(assigneeType, assigneeType.OriginalDefinition) ||
+                      !ReferenceEquals(assignedType, assignedType.OriginalDefinition)
+                         ? Equals(assigneeType.OriginalDefinition, assignedType.OriginalDefinition)
+                         : SymbolEqualityComparer.Default.Equals(assigneeType, assignedType)) &&
                      Equals(assigneeType.BaseType, assignedType.BaseType) &&
                      !assigneeType.Interfaces.Except(assignedType.Interfaces, this).Any()
             ;
-
-        if (result)
-        {
-            // For constructed generics the comparison is repeated on their definitions, so
-            // List<int> and List<string> both go back to List<T>.
-            if (!ReferenceEquals(assigneeType, assigneeType.OriginalDefinition) ||
-                !ReferenceEquals(assignedType, assignedType.OriginalDefinition))
-            {
-                result = Equals(assigneeType.OriginalDefinition, assignedType.OriginalDefinition);
-            }
-        }
 
         // If nothing matched, the assigned type's base class is tried next, which follows its
         // whole class chain.

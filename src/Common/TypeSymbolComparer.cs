@@ -42,15 +42,15 @@ namespace CSharpUpdater.Common
             {
                 return false;
             }
-            // This call resolves to this comparer's Equals, so base types are compared recursively
-            // and two null bases match.
-            if (Equals(x.BaseType, y.BaseType) && x.Interfaces.Equals(y.Interfaces) && x.AllInterfaces.Equals(y.AllInterfaces))
+            // This call resolves to this comparer's Equals, so base types and interfaces are compared
+            // recursively and two null bases match.
+            if (Equals(x.BaseType, y.BaseType) && x.Interfaces.SequenceEqual<INamedTypeSymbol, INamedTypeSymbol>(y.Interfaces, this) && x.AllInterfaces.SequenceEqual<INamedTypeSymbol, INamedTypeSymbol>(y.AllInterfaces, this))
             {
                 return x.IsReferenceType == y.IsReferenceType
                     && x.IsValueType == y.IsValueType
                     && x.IsAnonymousType == y.IsAnonymousType
                     && x.IsTupleType == y.IsTupleType
-                    && Equals(x.OriginalDefinition, y.OriginalDefinition)
+                    && SymbolEqualityComparer.Default.Equals(x.OriginalDefinition, y.OriginalDefinition)
                     && x.SpecialType == y.SpecialType
                     && x.IsRefLikeType == y.IsRefLikeType
                     && x.IsUnmanagedType == y.IsUnmanagedType

@@ -13,14 +13,16 @@ namespace CSharpUpdater.Extensions
         /// </summary>
         public static ITypeSymbol FindTypeDeclarationByName(this CSharpCompilation compilation, string name, IAPIUpdaterListener logger)
         {
-            var currentCompilationSymbol = compilation
+            var currentCompilationSymbols = compilation
                 .GetSymbolsWithName(candiate => candiate == name, filter: SymbolFilter.Type)
                 .Cast<ITypeSymbol>()
-                .SingleOrDefault();
+                .ToArray();
 
-            if (currentCompilationSymbol != null)
+            // A name declared more than once in the sources is ambiguous there, so the references
+            // are searched instead.
+            if (currentCompilationSymbols.Length == 1)
             {
-                return currentCompilationSymbol;
+                return currentCompilationSymbols[0];
             }
             
             foreach (var reference in compilation.References)

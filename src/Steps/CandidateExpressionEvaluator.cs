@@ -111,7 +111,7 @@ internal class CandidateExpressionEvaluator : CSharpSyntaxVisitor<CandidateExpre
 
     public override ValidationResult VisitCastExpression(CastExpressionSyntax node)
     {
-        return node.Type.Accept(this);
+        return ValidationResult.PotentialCandidate;
     }
 
     /// <summary>

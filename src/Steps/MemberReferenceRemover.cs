@@ -37,6 +37,7 @@ namespace CSharpUpdater.Steps
 
     	public override void VisitMemberAccessExpression(MemberAccessExpressionSyntax node)
     	{
+    		base.VisitMemberAccessExpression(node);
     		// Only a member access whose parent is an invocation can be removed; property reads
     		// and method groups pass a null invocation and are skipped.
     		ReplaceIfRequired(node, node.Expression, node.Name, node.Parent as InvocationExpressionSyntax, node.Name.GetLocation().GetLineSpan().StartLinePosition);
@@ -115,8 +116,7 @@ namespace CSharpUpdater.Steps
             // same collector and the argument edits reuse the argument list's tokens.
             ExpandArgumentsAsNeeded(memberReferenceSpec.MemberName, invocation);
             RemoveMemberReferenceAndKeepTargetExpressionIfRequired(target, node, name.Identifier, invocation, startOfMemberToRemove);
-            // This overwrites rather than ORs the flag, so the last removal in a pass decides.
-            RequiresAnotherPass = removeAction.ForceUpdateRound;
+            RequiresAnotherPass |= removeAction.ForceUpdateRound;
         }
 
         private void RemoveMemberReferenceAndKeepTargetExpressionIfRequired(ExpressionSyntax target, ExpressionSyntax start, SyntaxToken identifier, InvocationExpressionSyntax invocationToRemove, LinePosition startOfMemberToRemove)

@@ -92,14 +92,14 @@ namespace CSharpUpdater.Steps
         public override void VisitPostfixUnaryExpression(PostfixUnaryExpressionSyntax node)
         {
             // For "x!.M()" the "!" adds no evaluation, so the operand decides how the target is
-            // handled.
+            // handled; an increment or decrement is kept for its side effect.
             if (node.Kind() == SyntaxKind.SuppressNullableWarningExpression)
             {
                 node.Operand.Accept(this);
             }
             else
             {
-                base.Visit(node);
+                RemoveAndAssignTargetExpression(node);
             }
         }
 

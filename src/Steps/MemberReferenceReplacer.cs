@@ -51,10 +51,11 @@ namespace CSharpUpdater.Steps
         {
             parameterText = null;
             // A call to a method or event turned into a property or event reference replaces the
-            // whole invocation, not just the name.
-            if ((resolved.Kind == SymbolKind.Method || resolved.Kind == SymbolKind.Event) && !replacement.Target.IsMethod)
+            // whole invocation, not just the name; a reference that is not called is renamed below.
+            var invocation = nodeToReplace.Ancestors(true).OfType<InvocationExpressionSyntax>().FirstOrDefault();
+            if ((resolved.Kind == SymbolKind.Method || resolved.Kind == SymbolKind.Event) && !replacement.Target.IsMethod
+                && invocation?.Expression.GetLastToken() == nodeToReplace.GetLastToken())
             {
-                var invocation = nodeToReplace.Ancestors(true).OfType<InvocationExpressionSyntax>().First();
                 if (invocation.ArgumentList.Arguments.Any())
                 {
                     // Single throws if the call has more than one argument; one argument becomes

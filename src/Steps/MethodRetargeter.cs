@@ -20,14 +20,12 @@ namespace CSharpUpdater.Steps
         /// </summary>
         protected override void ApplyNonTrivialReplacement(SimpleNameSyntax nodeToReplace, SymbolInfo resolved, MethodRetargetConfig replacement)
         {
-            if (nodeToReplace.Parent.Parent is not InvocationExpressionSyntax invocationExpression)
+            if (nodeToReplace.Parent.Parent is not InvocationExpressionSyntax invocationExpression || invocationExpression.Expression is not MemberAccessExpressionSyntax problematicExpression)
             {
                 LoggingService.LogInvalidExpressionInMethodRetargeting(UpdaterContext.Listener, nodeToReplace.Parent.ToString(), nodeToReplace.PathAndLocation(), replacement.ToString());
                 return;
             }
 
-            // The cast throws if the invocation expression is not a member access.
-            var problematicExpression = (MemberAccessExpressionSyntax)invocationExpression.Expression;
             // ElementAt throws when the call has fewer arguments than ArgumentToReplace requires.
             var argumentToMove = invocationExpression.ArgumentList.Arguments.ElementAt((int)replacement.ArgumentToReplace);
             var replacementStart = problematicExpression.Expression.GetLocation().GetLineSpan().AsSourceRange();
@@ -35,7 +33,7 @@ namespace CSharpUpdater.Steps
             UpdateCollector.Move(replacementStart, argumentToMove.AsSourceRange().Start);
             UpdateCollector.Move(argumentToMove.AsSourceRange(), replacementStart.Start);
             UpdateCollector.Replace(nodeToReplace.AsSourceRange(), replacement.Target.MemberName);
-            RequiresAnotherPass = replacement.ForceUpdateRound;
+            RequiresAnotherPass |= replacement.ForceUpdateRound;
         }
 
         protected override MethodRetargetConfig ConfigFor(IEnumerable<MethodRetargetConfig> candidates, MemberReferenceSpec member)

@@ -33,7 +33,7 @@ namespace CSharpUpdater.Steps
                 return;
 
             ProcessInvocation(node, resolvedMethod.Name, config.Removals);
-            RequiresAnotherPass = config.ForceUpdateRound;
+            RequiresAnotherPass |= config.ForceUpdateRound;
         }
 
         public override void VisitMemberAccessExpression(MemberAccessExpressionSyntax node)

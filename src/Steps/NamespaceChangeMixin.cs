@@ -53,9 +53,8 @@ namespace CSharpUpdater.Steps
             // alias, it is expanded to the alias target before matching.
             if (aliasedTypes.Any(aliases => aliases.TryGetValue(firstNamePart, out aliased)))
             {
-                // This expects a dotted name; with no '.' the IndexOf result is -1 and Substring
-                // throws.
-                candidateName = aliased.Name + candidateName.Substring(candidateName.IndexOf('.'));
+                // A name with no '.' is the alias itself and expands to the alias target alone.
+                candidateName = aliased.Name + candidateName.Substring(firstNamePart.Length);
                 (firstNamePart, lastNamePart) = ParseFirstAndLastNameParts(candidateName);
                 RootAlias = aliased;
             }

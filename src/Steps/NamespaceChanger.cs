@@ -292,7 +292,7 @@ namespace CSharpUpdater.Steps
 
 			// A generic name on the right of a qualified name is handled by VisitQualifiedName,
 			// which knows the full namespace; only its type arguments are visited here.
-			if (node.Parent.IsKind(SyntaxKind.QualifiedName))
+			if (node.Parent is QualifiedNameSyntax qualifiedName && qualifiedName.Right == node)
 			{
 				return;
 			}
@@ -343,9 +343,7 @@ namespace CSharpUpdater.Steps
 		private void ReportUpdateApplied(MoveToNamespaceConfig config)
 		{
 			movedFromNamespaces.Add(config.Source.Namespace);
-			// This is overwritten rather than combined, so the flag reflects the most recently
-			// applied move.
-			RequiresAnotherPass = config.ForceUpdateRound;
+			RequiresAnotherPass |= config.ForceUpdateRound;
 			UpdaterContext.State |= APIUpdaterState.SourceModified;
 		}
 

@@ -45,7 +45,7 @@ namespace CSharpUpdater.Steps
             
             UpdateResolvedComponentType(invocationExpression, resolvedComponentType, namespaceChangeConfig);
             // Set only on the resolved path; an unresolvable call leaves the flag unchanged.
-            RequiresAnotherPass = replacementConfig.ForceUpdateRound;
+            RequiresAnotherPass |= replacementConfig.ForceUpdateRound;
         }
 
         private void UpdateResolvedComponentType(InvocationExpressionSyntax invocationExpression, ITypeSymbol resolvedComponentType, MoveToNamespaceConfig namespaceChangeConfig)
@@ -61,7 +61,7 @@ namespace CSharpUpdater.Steps
             UpdateCollector.Replace(literalComponentArgForDeletion, "");
             var resolvedName = namespaceChangeConfig != null 
                 ? $"{namespaceChangeConfig.Target}.{resolvedComponentType.Name}" 
-                : resolvedComponentType.Name.QualifyAsRequired(resolvedComponentType.ContainingNamespace.Name, Usings, semanticModel);
+                : resolvedComponentType.Name.QualifyAsRequired(resolvedComponentType.ContainingNamespace.NamespaceNameOrNull(), Usings, semanticModel);
 
             var insertResolvedComponentHere =
                 invocationExpression.ArgumentList.DescendantTokens().FirstOrDefault(t => t.IsKind(SyntaxKind.OpenParenToken)).GetLocation().GetLineSpan().StartLinePosition;

@@ -113,7 +113,7 @@ namespace CSharpUpdater.Steps
             UpdateCollector.Replace(range, replacementText);
             // The base visit is skipped here, so attribute arguments are not walked in the same
             // pass as a renamed attribute.
-            RequiresAnotherPass = attrNameReplacement.ForceUpdateRound;
+            RequiresAnotherPass |= attrNameReplacement.ForceUpdateRound;
         }
 
         /// <summary>
@@ -182,9 +182,9 @@ namespace CSharpUpdater.Steps
             // so the type argument list stays as written.
             if (symbolInfo.Symbol is INamedTypeSymbol namedType && namedType.IsGenericType)
             {
-                // Only the right part of a qualified generic name holds the identifier; the
-                // qualifier is kept.
-                var genericNode = node.IsKind(SyntaxKind.QualifiedName) ? ((QualifiedNameSyntax) node).Right : node;
+                // Only the right part of a qualified generic name, or the name of a widened member
+                // access, holds the identifier; the qualifier is kept.
+                var genericNode = node.IsKind(SyntaxKind.QualifiedName) ? ((QualifiedNameSyntax) node).Right : node is MemberAccessExpressionSyntax widened ? widened.Name : node;
                 range = (genericNode switch
                     {
                         (IdentifierNameSyntax s) => s.Identifier,
@@ -203,9 +203,7 @@ namespace CSharpUpdater.Steps
             }
 
             UpdateCollector.Replace(range, replacement);
-            // Later replacements overwrite this flag, so the last match in the walk decides
-            // whether another round runs.
-            RequiresAnotherPass = replacementConfig.ForceUpdateRound;
+            RequiresAnotherPass |= replacementConfig.ForceUpdateRound;
         }
 
         private static bool IsNestedTypeOf(SymbolInfo inner, SymbolInfo outer)
