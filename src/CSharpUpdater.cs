@@ -133,16 +133,16 @@ namespace CSharpUpdater
             // the project builds it.
             var options = new CSharpParseOptions(LanguageVersion.CSharp10, DocumentationMode.Parse, SourceCodeKind.Regular, parameters.Defines);
             // Filled by index so each tree stays paired with the input at the same position.
-            SyntaxTree?[] syntaxTress = new SyntaxTree[inputs.Length];
+            SyntaxTree?[] syntaxTrees = new SyntaxTree[inputs.Length];
             Parallel.For(0, inputs.Length, (index) =>
             {
-                syntaxTress[index] = SyntaxFactory.ParseSyntaxTree(inputs[index].Contents, options, inputs[index].FileName);
+                syntaxTrees[index] = SyntaxFactory.ParseSyntaxTree(inputs[index].Contents, options, inputs[index].FileName);
             });
 
             var trees = new Dictionary<SyntaxTree, SourceFile>(inputs.Length);
             for (int i = 0; i < inputs.Length; i++)
             {
-                trees[syntaxTress[i]!] = inputs[i];
+                trees[syntaxTrees[i]!] = inputs[i];
             }
 
             return trees;

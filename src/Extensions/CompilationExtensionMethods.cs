@@ -14,7 +14,7 @@ namespace CSharpUpdater.Extensions
         public static ITypeSymbol FindTypeDeclarationByName(this CSharpCompilation compilation, string name, IAPIUpdaterListener logger)
         {
             var currentCompilationSymbols = compilation
-                .GetSymbolsWithName(candiate => candiate == name, filter: SymbolFilter.Type)
+                .GetSymbolsWithName(candidate => candidate == name, filter: SymbolFilter.Type)
                 .Cast<ITypeSymbol>()
                 .ToArray();
 

@@ -156,10 +156,10 @@ namespace CSharpUpdater.Extensions
             m = m.OriginalDefinition;
 
             var parameters =
-                m.Parameters.Select(up =>
+                m.Parameters.Select(parameter =>
                 {
-                    var parameterTypeSpec = up.Type.AsTypeReferenceSpec();
-                    if (up.RefKind != RefKind.None)
+                    var parameterTypeSpec = parameter.Type.AsTypeReferenceSpec();
+                    if (parameter.RefKind != RefKind.None)
                         parameterTypeSpec.IsRef = true;
                     return parameterTypeSpec;
                 })

@@ -29,7 +29,7 @@ namespace CSharpUpdater.Steps
 
             // Only a bare identifier call can reach a member through "using static"; qualified
             // calls go through VisitMemberAccessExpression.
-            if (!IsMethodDeclaredInStaticalyImportedType(node))
+            if (!IsMethodDeclaredInStaticallyImportedType(node))
                 return;
 
             ReplaceIfRequired(node, node.Expression, node.Expression.FirstAncestorOrSelf<SimpleNameSyntax>(), node, node.Expression.GetLocation().GetLineSpan().StartLinePosition);
@@ -62,7 +62,7 @@ namespace CSharpUpdater.Steps
             ReplaceIfRequired(node, node.Expression, memberBinding.Name, invocation, end);
         }
 
-        private bool IsMethodDeclaredInStaticalyImportedType(InvocationExpressionSyntax node)
+        private bool IsMethodDeclaredInStaticallyImportedType(InvocationExpressionSyntax node)
         {
             if (!node.Expression.IsKind(SyntaxKind.IdentifierName))
                 return false;
@@ -159,14 +159,14 @@ namespace CSharpUpdater.Steps
 
         private void AddArgumentsTo(ArgumentListSyntax argumentList, string namePrefix)
         {
-            SyntaxNodeOrToken uncastToken = null;
+            SyntaxNodeOrToken precedingToken = null;
             // The list alternates tokens and arguments: "(" a "," b ")", so each argument is
             // preceded by the token that gets replaced.
             foreach (var child in argumentList.ChildNodesAndTokens())
             {
                 if (child.IsToken)
                 {
-                    uncastToken = child;
+                    precedingToken = child;
                     continue;
                 }
 
@@ -177,10 +177,10 @@ namespace CSharpUpdater.Steps
                 var variableName = UniqueNameProvider.Instance.MakeName(namePrefix, start.Line, start.Character);
                 // "(" becomes "var t0 = " and each "," becomes "; var t1 = ", so "M(a, b);" turns
                 // into "var t0 = a; var t1 = b;".
-                if (uncastToken.IsKind(SyntaxKind.CommaToken))
-                    UpdateCollector.Replace(uncastToken.GetLocation().GetLineSpan().AsSourceRange(), $"; var {variableName} = ");
+                if (precedingToken.IsKind(SyntaxKind.CommaToken))
+                    UpdateCollector.Replace(precedingToken.GetLocation().GetLineSpan().AsSourceRange(), $"; var {variableName} = ");
                 else
-                    UpdateCollector.Replace(uncastToken.GetLocation().GetLineSpan().AsSourceRange(), $"var {variableName} = ");
+                    UpdateCollector.Replace(precedingToken.GetLocation().GetLineSpan().AsSourceRange(), $"var {variableName} = ");
             }
 
 

@@ -26,9 +26,9 @@ namespace CSharpUpdater.Steps
 
         IUpdateCollector<object> m_UpdateCollector;
 
-        public MemberReferenceRemoverVisitor(ExpressionSyntax wholeExpressionStart, LinePosition startOfStartOfMemberToRemove, SyntaxToken identifier, InvocationExpressionSyntax invocationToRemove, IUpdateCollector<object> updateCollector, SemanticModel semanticModel)
+        public MemberReferenceRemoverVisitor(ExpressionSyntax wholeExpressionStart, LinePosition startOfMemberToRemove, SyntaxToken identifier, InvocationExpressionSyntax invocationToRemove, IUpdateCollector<object> updateCollector, SemanticModel semanticModel)
         {
-            m_StartOfMemberToRemove = startOfStartOfMemberToRemove;
+            m_StartOfMemberToRemove = startOfMemberToRemove;
 			m_WholeExpressionStart = wholeExpressionStart;
             m_UpdateCollector = updateCollector;
 			m_Identifier = identifier;

@@ -280,10 +280,10 @@ namespace CSharpUpdater.Steps
             return true;
         }
 
-        private SourceRange RangeToCommentOutDueToClashingNameInObjectInitializer(IEnumerable<AssignmentExpressionSyntax> elements, SimpleNameSyntax tbr, string replacementName)
+        private SourceRange RangeToCommentOutDueToClashingNameInObjectInitializer(IEnumerable<AssignmentExpressionSyntax> elements, SimpleNameSyntax nodeToReplace, string replacementName)
         {
             // SingleOrDefault throws if the initializer assigns the same member twice.
-            var assignmentExpression = elements.SingleOrDefault(ae => IdentifierEquals(ae, tbr));
+            var assignmentExpression = elements.SingleOrDefault(ae => IdentifierEquals(ae, nodeToReplace));
 
             var hasReplacementName = elements.Any(ae => IdentifierEquals(ae, replacementName));
 
@@ -321,14 +321,14 @@ namespace CSharpUpdater.Steps
             return identifierName.Identifier.ValueText == identifier;
         }
 
-        private bool IdentifierEquals(AssignmentExpressionSyntax ae, SimpleNameSyntax tbr)
+        private bool IdentifierEquals(AssignmentExpressionSyntax ae, SimpleNameSyntax nodeToReplace)
         {
             if (ae.Left is not IdentifierNameSyntax identifierName)
                 return false;
 
             // Token equality compares the same token instance, so only the entry holding the node
             // being replaced matches, not another with the same text.
-            return identifierName.Identifier == tbr.Identifier;
+            return identifierName.Identifier == nodeToReplace.Identifier;
         }
 
         private string ReplacementFor(ISymbol original, MemberReferenceReplacementConfig replacement, string parameterText)

@@ -77,12 +77,12 @@ namespace CSharpUpdater.Steps
 
             (string, string) ParseFirstAndLastNameParts(string name)
             {
-                var nameSpaceStart = name.LastIndexOf('.');
-                var firstNamePart = name.IndexOf('.');
+                var lastDot = name.LastIndexOf('.');
+                var firstDot = name.IndexOf('.');
                 // For example, "A.B.C" gives ("A", "C"); with no dot both parts are the whole
                 // name.
-                var mightBeAlias = name.Substring(0, firstNamePart > 0 ? firstNamePart : name.Length);
-                var typeName = name.Substring(nameSpaceStart + 1);
+                var mightBeAlias = name.Substring(0, firstDot > 0 ? firstDot : name.Length);
+                var typeName = name.Substring(lastDot + 1);
                 return (mightBeAlias, typeName);
             }
         }

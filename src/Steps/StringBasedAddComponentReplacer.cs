@@ -80,11 +80,11 @@ namespace CSharpUpdater.Steps
         /// </summary>
         private void UpdateUnresolvableComponentType(InvocationExpressionSyntax invocationExpression, ArgumentSyntax componentArg)
         {
-            var w = invocationExpression.Expression as MemberAccessExpressionSyntax;
-            var expressionPreceedingAddComponent = w?.Expression ?? invocationExpression.Expression;
-            var insertHelperAtBeginning = w == null;
+            var memberAccess = invocationExpression.Expression as MemberAccessExpressionSyntax;
+            var expressionPrecedingAddComponent = memberAccess?.Expression ?? invocationExpression.Expression;
+            var insertHelperAtBeginning = memberAccess == null;
             
-            UpdateCollector.Insert(expressionPreceedingAddComponent.AsSourcePosition(), $"{ScriptUpdatingConstants.RuntimeHelperClass.FullName}{(insertHelperAtBeginning?".":"")}");
+            UpdateCollector.Insert(expressionPrecedingAddComponent.AsSourcePosition(), $"{ScriptUpdatingConstants.RuntimeHelperClass.FullName}{(insertHelperAtBeginning?".":"")}");
 
             if (insertHelperAtBeginning)
             {
@@ -92,7 +92,7 @@ namespace CSharpUpdater.Steps
             }
             else
             {
-                UpdateCollector.Move(expressionPreceedingAddComponent.AsSourceRange(),
+                UpdateCollector.Move(expressionPrecedingAddComponent.AsSourceRange(),
                     componentArg.AsSourcePosition());
             }
             
@@ -187,10 +187,10 @@ namespace CSharpUpdater.Steps
             if (si.Symbol == null)
                 return null;
 
-            var mspec = si.Symbol.AsMemberReferenceSpec();
+            var memberSpec = si.Symbol.AsMemberReferenceSpec();
 
             // SingleOrDefault throws if more than one config matches the same member.
-            return possible.SingleOrDefault(c => c.Source.Matches(mspec));
+            return possible.SingleOrDefault(c => c.Source.Matches(memberSpec));
         }
     }
 }
