@@ -130,14 +130,14 @@ namespace CSharpUpdater.Steps
 
             // With arguments the end stops at "(", whose replacement "var t0 = " follows; the "; "
             // separates it from the kept target declaration.
-            var variable = parentInvocationHasParams ? "; " : string.Empty;
+            var separator = parentInvocationHasParams ? "; " : string.Empty;
 
             SourceRange range = new SourceRange(
                     start.Line + 1, start.Character,
                     end.Line + 1,end.Character
                     );
 
-            m_UpdateCollector.Replace(range, variable);
+            m_UpdateCollector.Replace(range, separator);
 
             //This will replace `obj.Method()` with `temp = obj;`, to preserve NRE's ` 
             var info = m_WholeExpressionStart.GetLocation().GetLineSpan().StartLinePosition;

@@ -83,12 +83,12 @@ namespace CSharpUpdater.Steps
             // A wildcard target member name keeps the original member's name.
             var memberName = replacement.Target.MemberName.NonWildcardOrDefault(resolved.Name);
             // "M(x)" on a method mapped to a non-method becomes "T.P = x".
-            var eventSyntax = replacement.Source.IsMethod && !replacement.Target.IsMethod && !string.IsNullOrEmpty(parameterText) ? $" = {parameterText}" : string.Empty;
+            var assignment = replacement.Source.IsMethod && !replacement.Target.IsMethod && !string.IsNullOrEmpty(parameterText) ? $" = {parameterText}" : string.Empty;
 
             return 
                 $"{replacement.Target.DeclaringType.TypeQualifiedName.ILToSourceCodeName().QualifyAsRequired(replacement.Target.DeclaringType.DeclaredNamespace, Usings, semanticModel, false)}." +
                 $"{memberName}" +
-                $"{eventSyntax}";
+                $"{assignment}";
         }
     }
 }

@@ -148,9 +148,9 @@ namespace CSharpUpdater.Steps
 
             // For a generic name only the identifier is replaced, which keeps the type argument
             // list in place.
-            var declarationSpan = nodeToReplace is GenericNameSyntax ? nodeToReplace.Identifier.GetLocation().GetLineSpan() : nodeToReplace.GetLocation().GetLineSpan();
+            var nameSpan = nodeToReplace is GenericNameSyntax ? nodeToReplace.Identifier.GetLocation().GetLineSpan() : nodeToReplace.GetLocation().GetLineSpan();
             var start = nodeToReplace.GetLocation().GetLineSpan().StartLinePosition.AsSourcePosition();
-            var end = declarationSpan.EndLinePosition.AsSourcePositionOffsetedByOne();
+            var end = nameSpan.EndLinePosition.AsSourcePositionOffsetedByOne();
 
             if (IsMethodBeingReplacedWithProperty(member, replacement))
             {
@@ -335,15 +335,15 @@ namespace CSharpUpdater.Steps
         {
             var methodBeingReplacedByProperty = original.Kind == SymbolKind.Method && !replacement.Target.IsMethod;
             var propertyBeingReplacedByMethod = original.Kind == SymbolKind.Property && replacement.Target.IsMethod;
-            // Despite the name, this is a method with parameters becoming a property, which is
-            // rewritten as a setter assignment, e.g. SetX(5) to X = 5.
-            var propertyBeingReplacedByIndexer = methodBeingReplacedByProperty && replacement.Source.ParameterTypes.Any();
+            // A method with parameters becoming a property is rewritten as a setter assignment,
+            // e.g. SetX(5) to X = 5.
+            var methodWithParametersBeingReplacedBySetter = methodBeingReplacedByProperty && replacement.Source.ParameterTypes.Any();
 
             string suffix = string.Empty;
 
             if (propertyBeingReplacedByMethod)
                 suffix = "()";
-            else if (propertyBeingReplacedByIndexer)
+            else if (methodWithParametersBeingReplacedBySetter)
                 suffix = " = " + parameterText;
 
             // A wildcard target keeps the original member name and changes only the suffix.

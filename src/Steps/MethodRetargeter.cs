@@ -20,7 +20,7 @@ namespace CSharpUpdater.Steps
         /// </summary>
         protected override void ApplyNonTrivialReplacement(SimpleNameSyntax nodeToReplace, SymbolInfo resolved, MethodRetargetConfig replacement)
         {
-            if (nodeToReplace.Parent.Parent is not InvocationExpressionSyntax invocationExpression || invocationExpression.Expression is not MemberAccessExpressionSyntax problematicExpression)
+            if (nodeToReplace.Parent.Parent is not InvocationExpressionSyntax invocationExpression || invocationExpression.Expression is not MemberAccessExpressionSyntax memberAccess)
             {
                 LoggingService.LogInvalidExpressionInMethodRetargeting(UpdaterContext.Listener, nodeToReplace.Parent.ToString(), nodeToReplace.PathAndLocation(), replacement.ToString());
                 return;
@@ -28,10 +28,10 @@ namespace CSharpUpdater.Steps
 
             // ElementAt throws when the call has fewer arguments than ArgumentToReplace requires.
             var argumentToMove = invocationExpression.ArgumentList.Arguments.ElementAt((int)replacement.ArgumentToReplace);
-            var replacementStart = problematicExpression.Expression.GetLocation().GetLineSpan().AsSourceRange();
+            var receiverRange = memberAccess.Expression.GetLocation().GetLineSpan().AsSourceRange();
 
-            UpdateCollector.Move(replacementStart, argumentToMove.AsSourceRange().Start);
-            UpdateCollector.Move(argumentToMove.AsSourceRange(), replacementStart.Start);
+            UpdateCollector.Move(receiverRange, argumentToMove.AsSourceRange().Start);
+            UpdateCollector.Move(argumentToMove.AsSourceRange(), receiverRange.Start);
             UpdateCollector.Replace(nodeToReplace.AsSourceRange(), replacement.Target.MemberName);
             RequiresAnotherPass |= replacement.ForceUpdateRound;
         }

@@ -190,8 +190,8 @@ namespace CSharpUpdater.Steps
 
 							// The receiver becomes the first argument, with a separating comma
 							// only when other arguments follow.
-							var remainingArguments = mae.Expression.ToFullString() + (node.ArgumentList.Arguments.Count > 0 ? ", " : string.Empty);
-							UpdateCollector.Insert(node.ArgumentList.OpenParenToken.GetNextToken().AsSourceRange().Start, remainingArguments);
+							var receiverArgument = mae.Expression.ToFullString() + (node.ArgumentList.Arguments.Count > 0 ? ", " : string.Empty);
+							UpdateCollector.Insert(node.ArgumentList.OpenParenToken.GetNextToken().AsSourceRange().Start, receiverArgument);
 							ReportUpdateApplied(updateToBeApplied);
 						}
 					}
@@ -468,7 +468,7 @@ namespace CSharpUpdater.Steps
 				return false;
 			}
 
-			var semantics = (symbols.Symbol ?? symbols.CandidateSymbols.FirstOrDefault());
+			var resolvedSymbol = (symbols.Symbol ?? symbols.CandidateSymbols.FirstOrDefault());
 			// For arrays the element type is checked; an unresolved element type counts as no
 			// clash.
 			if (symbols.Symbol is IArrayTypeSymbol arrayType)
@@ -478,12 +478,12 @@ namespace CSharpUpdater.Steps
 					return false;
 				}
 
-				semantics = arrayType.ElementType;
+				resolvedSymbol = arrayType.ElementType;
 			}
 
 			// A symbol that is not a named type, such as a namespace or variable, blocks the
 			// update.
-			if (!(semantics is INamedTypeSymbol conflictCandidate))
+			if (!(resolvedSymbol is INamedTypeSymbol conflictCandidate))
 			{
 				return true;
 			}
@@ -497,20 +497,20 @@ namespace CSharpUpdater.Steps
 
 			// The name already resolves to the type in its target namespace, so nothing is
 			// rewritten, but the using of the old namespace becomes removable.
-			if (semantics.ContainingNamespace.ToDisplayString() == config.Target)
+			if (resolvedSymbol.ContainingNamespace.ToDisplayString() == config.Target)
 			{
 				movedFromNamespaces.Add(config.Source.Namespace);
 				return true;
 			}
 
-			string conflictingFullyQualified = semantics.ContainingNamespace == null || semantics.ContainingNamespace.IsGlobalNamespace
-				? semantics.Name
-				: $"{semantics.ContainingNamespace.ToDisplayString()}.{semantics.Name}";
+			string conflictingFullyQualified = resolvedSymbol.ContainingNamespace == null || resolvedSymbol.ContainingNamespace.IsGlobalNamespace
+				? resolvedSymbol.Name
+				: $"{resolvedSymbol.ContainingNamespace.ToDisplayString()}.{resolvedSymbol.Name}";
 
 			UpdaterContext.Listener.Log(
 				LogLevel.Error,
 				"Skipping update because type '{0}' (configured to be moved to '{1}.{0}') clashes with '{2}' in '{3}'.",
-				semantics.Name, config.Target, conflictingFullyQualified, toBeResolved.PathAndLocation());
+				resolvedSymbol.Name, config.Target, conflictingFullyQualified, toBeResolved.PathAndLocation());
 			return true;
 		}
 

@@ -95,9 +95,9 @@ namespace CSharpUpdater.Steps
                 return;
             }
 
-            var otherAttributeType = attrCtor.ReceiverType.AsTypeReferenceSpec();
+            var attributeType = attrCtor.ReceiverType.AsTypeReferenceSpec();
             var attrNameReplacement =
-                candidates.SingleOrDefault(candidate => candidate.Source.Matches(otherAttributeType));
+                candidates.SingleOrDefault(candidate => candidate.Source.Matches(attributeType));
             if (attrNameReplacement == null)
             {
                 base.VisitAttribute(node);
@@ -169,8 +169,8 @@ namespace CSharpUpdater.Steps
                 }
             }
             
-            var symbol = symbolInfo.Symbol.AsTypeReferenceSpec();
-            var replacementConfig = candidates.SingleOrDefault(candidate => candidate.Source.Matches(symbol));
+            var typeSpec = symbolInfo.Symbol.AsTypeReferenceSpec();
+            var replacementConfig = candidates.SingleOrDefault(candidate => candidate.Source.Matches(typeSpec));
             if (replacementConfig == null)
             {
                 return;
