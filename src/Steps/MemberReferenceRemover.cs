@@ -170,8 +170,7 @@ namespace CSharpUpdater.Steps
                     continue;
                 }
 
-                var argument = child;
-                var start = argument.GetLocation().GetLineSpan().StartLinePosition;
+                var start = child.GetLocation().GetLineSpan().StartLinePosition;
                 // The name comes from the argument's position, e.g. prefix, line 4, column 12, so
                 // two arguments never share a name.
                 var variableName = UniqueNameProvider.Instance.MakeName(namePrefix, start.Line, start.Character);

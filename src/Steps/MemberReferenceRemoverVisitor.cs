@@ -122,11 +122,10 @@ namespace CSharpUpdater.Steps
         
         private void RemoveAndAssignTargetExpression(ExpressionSyntax toBeRemoved)
         {
-            bool parentInvocationHasParams;
             // The range runs from the member name to either "(" or ")", so "obj.M()" keeps "obj."
             // up to the name being cut.
             var start = m_StartOfMemberToRemove;
-            var end = InvocationExpressionEndLocationFor(out parentInvocationHasParams);
+            var end = InvocationExpressionEndLocationFor(out var parentInvocationHasParams);
 
             // With arguments the end stops at "(", whose replacement "var t0 = " follows; the "; "
             // separates it from the kept target declaration.
@@ -147,8 +146,7 @@ namespace CSharpUpdater.Steps
 
         private LinePosition InvocationExpressionEndLocationFor()
         {
-            bool unused;
-            return InvocationExpressionEndLocationFor(out unused);
+            return InvocationExpressionEndLocationFor(out _);
         }
 
         private LinePosition InvocationExpressionEndLocationFor(out bool parentInvocationHasParams)

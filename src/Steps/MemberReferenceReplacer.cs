@@ -36,8 +36,7 @@ namespace CSharpUpdater.Steps
 
         protected override void ApplyNonTrivialReplacement(SimpleNameSyntax node, SymbolInfo resolved, MemberReferenceReplacementConfig config)
         {
-            string parameterText;
-            var replacementRange = ReplacementRangeFor(resolved.Symbol, node, config, out parameterText);
+            var replacementRange = ReplacementRangeFor(resolved.Symbol, node, config, out var parameterText);
             var semanticModel = GetSemanticModel(node.SyntaxTree);
 
             var nameToReplaceWith = ReplacementFullyQualifiedNameFor(resolved.Symbol, config, semanticModel, parameterText);

@@ -170,8 +170,7 @@ namespace CSharpUpdater.Steps
                 }
             }
 
-            var replacementRange = new SourceRange(start, end);
-            return replacementRange;
+            return new SourceRange(start, end);
         }
 
         private static bool IsMethodBeingReplacedWithProperty(ISymbol originalMember, MemberReferenceReplacementConfig replacement)

@@ -27,7 +27,7 @@ namespace CSharpUpdater.Steps
             }
 
             // ElementAt throws when the call has fewer arguments than ArgumentToReplace requires.
-            var argumentToMove = invocationExpression.ArgumentList.Arguments.ElementAt((int)replacement.ArgumentToReplace);
+            var argumentToMove = invocationExpression.ArgumentList.Arguments.ElementAt(replacement.ArgumentToReplace);
             var receiverRange = memberAccess.Expression.GetLocation().GetLineSpan().AsSourceRange();
 
             UpdateCollector.Move(receiverRange, argumentToMove.AsSourceRange().Start);
@@ -38,8 +38,7 @@ namespace CSharpUpdater.Steps
 
         protected override MethodRetargetConfig ConfigFor(IEnumerable<MethodRetargetConfig> candidates, MemberReferenceSpec member)
         {
-            var replacement = candidates.SingleOrDefault(candidate => candidate.Source.Matches(member));
-            return replacement;
+            return candidates.SingleOrDefault(candidate => candidate.Source.Matches(member));
         }
 
         protected override IEnumerable<MethodRetargetConfig> CandidateConfigurationsMatchingMemberName(string name)

@@ -49,7 +49,6 @@ namespace CSharpUpdater.Steps
                 return;
 
             UpdaterContext.Listener.Log(LogLevel.Error, "{0}: delegates/function pointers to method '{1}' cannot be automatically updated (signature change). Please, fix this manually.", node.PathAndLocation(), resolvedMethod);
-            return;
         }
 
         private MethodSignatureChangeConfig ConfiguredUpdateFor(ExpressionSyntax expression, out IMethodSymbol resolvedMethod)

@@ -61,8 +61,7 @@ namespace CSharpUpdater.Steps
 			else
 			{
 				var namespaceName = node.Name.ToString();
-				IList<UsingDirectiveSyntax> usingsForTypes;
-				if (!unusedNamespace.TryGetValue(namespaceName, out usingsForTypes))
+				if (!unusedNamespace.TryGetValue(namespaceName, out var usingsForTypes))
 				{
 					usingsForTypes = new List<UsingDirectiveSyntax>();
 					unusedNamespace.Add(namespaceName, usingsForTypes);

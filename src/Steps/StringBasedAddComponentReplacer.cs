@@ -34,8 +34,7 @@ namespace CSharpUpdater.Steps
                 return;
             }
 
-            MoveToNamespaceConfig namespaceChangeConfig;
-            var resolvedComponentType = TryResolveComponentType(literalComponentName, out namespaceChangeConfig);
+            var resolvedComponentType = TryResolveComponentType(literalComponentName, out var namespaceChangeConfig);
 
             if (resolvedComponentType == null)
             {
